@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VigiaencriptaInstanciaWfpEndpoins
+{
+    public partial class App : Application
+    {
+    }
+}
