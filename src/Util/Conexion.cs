@@ -32,9 +32,8 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Util
             {
                 cnn.Open();
                 SqlCommand comando = new SqlCommand(sql, cnn);
-                // With no rows, ExecuteScalar returns null, and the exception from ToString is not
-                // a SqlException, so it is not caught here.
-                valor = comando.ExecuteScalar().ToString();
+                // Convert.ToString turns a null result into "", so no rows gives "".
+                valor = Convert.ToString(comando.ExecuteScalar());
             }
             catch (SqlException ex)
             {

@@ -60,8 +60,6 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
 
             // Recorrer los contratos obtenidos.
             List<string> errores = new List<string>();
-            // The success and error lists are never cleared, so each contract appends the full
-            // lists so far again, and the text box shows earlier messages repeated.
             List<string> sucess = new List<string>();
             // Shared across all contracts; see its reset inside the company loop.
             int idEmpresa = 0;
@@ -384,15 +382,13 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
 
                                                     connection.Open();
 
+                                                    // Reset for each company: when sp_empresaCrear returns
+                                                    // no row, 0 is written, not an earlier company's id.
+                                                    idEmpresa = 0;
                                                     using (SqlDataReader reader = command.ExecuteReader())
                                                     {
                                                         while (reader.Read())
                                                         {
-                                                            // idEmpresa is declared outside the contract loop,
-                                                            // so if sp_empresaCrear returns no rows, the value
-                                                            // left from an earlier company or contract is
-                                                            // written into id_empresa below.
-                                                            idEmpresa = 0;
                                                             idEmpresa = reader.GetInt32(0);
                                                         }
                                                     }
@@ -584,12 +580,11 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                     // exceptions thrown here do not add anything to errores.
                     MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
-                // Joins use newlines between entries but none at the end, so the last success line
-                // and the first error line run together, as do the outputs of consecutive
-                // contracts.
-                richtbox.AppendText(string.Join(Environment.NewLine, sucess));
-                richtbox.AppendText(string.Join(Environment.NewLine, errores));
             }
+
+            // Each message is shown once, one to a line: the successes, then the errors.
+            richtbox.AppendText(string.Concat(sucess.ConvertAll(mensaje => mensaje + Environment.NewLine)));
+            richtbox.AppendText(string.Concat(errores.ConvertAll(mensaje => mensaje + Environment.NewLine)));
 
             Mouse.OverrideCursor = null;
         }
