@@ -3,12 +3,11 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Util
     public class StringConnectionGenerator
     {
         /// <summary>
-        /// Uses a SQL login rather than Windows authentication, and accepts the server certificate
-        /// without validating it.
+        /// Uses a SQL login rather than Windows authentication, and validates the server certificate.
         /// </summary>
         public string GetEntityConnectionString(string server, string database, string user, string password)
         {
-            var entityConnBuilder = $"Server={server};Database={database};user={user};password={password};Trusted_Connection=False;TrustServerCertificate=True";
+            var entityConnBuilder = $"Server={server};Database={database};user={user};password={password};Trusted_Connection=False;TrustServerCertificate=False";
             return entityConnBuilder;
         }
         /// <summary>

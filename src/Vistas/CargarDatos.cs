@@ -27,7 +27,8 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
         private void Button_Iniciar_Click(object sender, RoutedEventArgs e)
         {
             // The work runs on the UI thread, so the window does not respond until every contract
-            // is done; the cursor is reset only at the end of the method.
+            // is done; the cursor is reset at the end of the method, or when the admin database
+            // cannot be reached.
             Mouse.OverrideCursor = Cursors.Wait;// Cambiar el cursor del mouse a "espera"
 
             // Obtener todos los datos necesarios de la tabla "ContratosFacturacion".
@@ -38,7 +39,17 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                 // final step of a successful run sets that column, which makes the tool safe to
                 // run again on the rest.
                 string sqlQuery = "SELECT ContratosFacturacion.idContrato, ContratosFacturacion.rut, ContratosFacturacion.dv FROM ContratosFacturacion INNER JOIN Contratos ON ContratosFacturacion.idContrato = Contratos.idContrato WHERE Contratos.RutCliente IS NULL";
-                repositoryConnection.Open();
+                try
+                {
+                    repositoryConnection.Open();
+                }
+                catch (SqlException ex)
+                {
+                    // An admin database that cannot be reached is reported, and nothing is migrated.
+                    MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Mouse.OverrideCursor = null;
+                    return;
+                }
                 using (SqlCommand command = new SqlCommand(sqlQuery, repositoryConnection))
                 {
                     // Rut and dv are read with GetString, so a NULL in either column throws here
@@ -211,13 +222,13 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
 
                                     using (SqlConnection instanceConnectionAdmin = new SqlConnection(stringconnectionIntancia))
                                     {
-                                        string sqlQueryAdmin = "select rutcliente, from usuarios where rutCliente = @rutcliente";
+                                        string sqlQueryAdmin = "select rutcliente from usuarios where rutCliente = @rutcliente";
 
                                         using (SqlCommand command = new SqlCommand(sqlQueryAdmin, instanceConnectionAdmin))
                                         {
                                             command.Parameters.AddWithValue("@rutcliente", rutCliente);
                                             instanceConnectionAdmin.Open();
-                                            using (SqlDataReader reader = checkCommand.ExecuteReader())
+                                            using (SqlDataReader reader = command.ExecuteReader())
                                             {
                                                 while (reader.Read())
                                                 {

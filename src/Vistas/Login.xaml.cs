@@ -16,7 +16,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
             string clientSecret = "YOUR_CLIENT_SECRET";
             string userId = mail;
             string userPassword = contraseña;
-            string arg = "{\r\n                \"clientId\":\"" + clientId + "\",\r\n                \"clientSecret\":\"" + clientSecret + "\",\r\n                \"userId\":\"" + userId + "\",\r\n                \"userPassword\":\"" + userPassword + "\"\r\n            }";
+            string arg = JsonConvert.SerializeObject(new { clientId, clientSecret, userId, userPassword });
             string resultado = "";
             RestClientOptions options = new RestClientOptions("https://auth.vendor.example/oauth2/v2/client_credentials/get_token");
             RestClient client = new RestClient(options);
@@ -64,10 +64,10 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
             {
                 var values = JsonConvert.DeserializeObject<Dictionary<string, string>>(tokenData);
                 string AccessToken = values["bearer_token"];
-                // The stored token comes from stripping the raw text, not from the parsed
-                // dictionary. Main sends it as the Bearer header on every upload.
+                // The stored token is the parsed bearer_token value, whatever the other keys and
+                // their order. Main sends it as the Bearer header on every upload.
                 TryFormatRawTokenV2(tokenData, out clean);
-                VariablesGlobales.Token = clean;
+                VariablesGlobales.Token = AccessToken;
                 Main Main = new Main();
                 Main.Show();
                 this.Hide();

@@ -8,6 +8,7 @@ using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -109,7 +110,18 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
             this.Cursor = Cursors.Wait;
             string path = txtruta.Text;
             HttpClient client = new HttpClient();
-            var datosExcel = ReadExcelFile(path);
+            List<ContratoInstaciaAdmin> datosExcel;
+            try
+            {
+                datosExcel = ReadExcelFile(path);
+            }
+            catch (Exception ex)
+            {
+                // A locked file or one that is not a workbook is reported, and nothing is posted.
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                this.Cursor = Cursors.Arrow;
+                return;
+            }
 
             List<string> exitosos = new List<string>();
             List<string> errores = new List<string>();
@@ -122,7 +134,17 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                 // The header is reset on each iteration from the token stored at sign-in.
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", VariablesGlobales.Token);
                 HttpContent httpContent = new StringContent(contratoJson, Encoding.UTF8, "application/json");
-                HttpResponseMessage response = await client.PostAsync(url, httpContent);
+                HttpResponseMessage response;
+                try
+                {
+                    response = await client.PostAsync(url, httpContent);
+                }
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+                {
+                    // A row that cannot be sent, for a network failure or a timeout, is listed as failed.
+                    errores.Add(contrato.Contrato);
+                    continue;
+                }
                 // Only the status code decides success; the response body is never read.
                 if (response.IsSuccessStatusCode)
                 {

@@ -27,6 +27,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Tests
                 Assert.Equal("CATALOGO", builder.InitialCatalog);
                 Assert.Equal("usr", builder.UserID);
                 Assert.Equal("clave", builder.Password);
+                Assert.False(builder.TrustServerCertificate);
             }
         }
 
