@@ -45,7 +45,6 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
         }
         private void Button_Iniciar_Click(object sender, RoutedEventArgs e)
         {
-            string clean = "";
             if (txtusuario.Text == "" || txtcontraseña.Password == "")
             {
                 MessageBox.Show("Usuario y/o contraseña se encuentra vacio", "Advertencia", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -66,7 +65,6 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                 string AccessToken = values["bearer_token"];
                 // The stored token is the parsed bearer_token value, whatever the other keys and
                 // their order. Main sends it as the Bearer header on every upload.
-                TryFormatRawTokenV2(tokenData, out clean);
                 VariablesGlobales.Token = AccessToken;
                 Main Main = new Main();
                 Main.Show();
