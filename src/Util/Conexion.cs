@@ -366,7 +366,6 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Util
         /// </summary>
         public static async Task<(DataTable, string)> ObtenerDataTableAsync(string sql, string contraseña, string instancia, string bd, string usuario, List<SqlParameter> parametros, CommandType tipo)
         {
-            DataTable msjError = null;//siempre viene null excepto cuando hay un error
             (DataTable tabla, string exepcion) respuesta = (new DataTable(), "");
             if (bd == "")
             {
@@ -395,8 +394,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Util
                 }
                 catch (SqlException e)
                 {
-                    msjError = new DataTable();
-                    respuesta = (msjError, e.Message);
+                    respuesta = (new DataTable(), e.Message);
 
                 }
 

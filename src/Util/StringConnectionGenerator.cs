@@ -7,8 +7,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Util
         /// </summary>
         public string GetEntityConnectionString(string server, string database, string user, string password)
         {
-            var entityConnBuilder = $"Server={server};Database={database};user={user};password={password};Trusted_Connection=False;TrustServerCertificate=False";
-            return entityConnBuilder;
+            return $"Server={server};Database={database};user={user};password={password};Trusted_Connection=False;TrustServerCertificate=False";
         }
         /// <summary>
         /// Pooled string allowing up to 10024 connections, with a 40-second connect timeout.

@@ -147,7 +147,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                         {
                             if (rutCliente != null && rutCliente != "")
                             {
-                                if (rutCliente.ToString() == contratoFacturacion.Rut.ToString())
+                                if (rutCliente == contratoFacturacion.Rut)
                                 {
                                     //insertarIdContrato en instancias con idFinal
                                     int result = 0;
@@ -258,7 +258,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                                                         Usuario userClient = new Usuario
                                                         {
                                                             IdTipoUsuario = 2,
-                                                            LoginUsuario = readerUser.GetString(readerUser.GetOrdinal("login")) + "@prixus.prixus." + Convert.ToString(Guid.NewGuid().ToString().Split('-')[0].ToUpper()) + ".cl",
+                                                            LoginUsuario = readerUser.GetString(readerUser.GetOrdinal("login")) + "@prixus.prixus." + Guid.NewGuid().ToString().Split('-')[0].ToUpper() + ".cl",
                                                             ClaveUsuario = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)),
                                                             ClaveGoogle = "",
                                                             NombreUsuario = readerUser.GetString(readerUser.GetOrdinal("nombre")),
@@ -503,7 +503,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                                                             // the column must be a tinyint; any other SQL type
                                                             // makes GetByte throw and the catch below abandons
                                                             // the rest of this contract.
-                                                            codModuloList.Add(Convert.ToInt32(readerContratoModulo.GetByte(readerContratoModulo.GetOrdinal("codModulo"))));
+                                                            codModuloList.Add(readerContratoModulo.GetByte(readerContratoModulo.GetOrdinal("codModulo")));
                                                         }
                                                     }
 
@@ -549,7 +549,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                                                             command2.Parameters.AddWithValue("@rutcliente", contratoFacturacion.Rut);
                                                             command2.Parameters.AddWithValue("@idcontrato", contratoFacturacion.IdContrato);
 
-                                                            int rowsAffected = command2.ExecuteNonQuery();
+                                                            command2.ExecuteNonQuery();
                                                         }
                                                         connectionAdmin.Close();
                                                     }

@@ -17,7 +17,6 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
             string userId = mail;
             string userPassword = contraseña;
             string arg = JsonConvert.SerializeObject(new { clientId, clientSecret, userId, userPassword });
-            string resultado = "";
             RestClientOptions options = new RestClientOptions("https://auth.vendor.example/oauth2/v2/client_credentials/get_token");
             RestClient client = new RestClient(options);
             RestRequest request = new RestRequest();
@@ -25,12 +24,12 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
             request.AddHeader("Content-Type", "application/json");
             request.AddParameter("application/json", arg, ParameterType.RequestBody);
             RestResponse response = client.Execute(request);
-            resultado = response.Content;
+            string resultado = response.Content;
             // Only a null body is treated as a connection failure. Any other body, including an
             // error reply, goes back to the caller to inspect.
             if (resultado != null)
             {
-                return resultado.ToString();
+                return resultado;
             }
             else
             {

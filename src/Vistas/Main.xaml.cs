@@ -175,8 +175,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
             openFileDialog.Filter = "Excel Files (*.xlsx)|*.xlsx|All files (*.*)|*.*";
             if (openFileDialog.ShowDialog() == true)
             {
-                string filePath = openFileDialog.FileName;
-                txtruta.Text = filePath;
+                txtruta.Text = openFileDialog.FileName;
             }
         }
 
