@@ -220,14 +220,14 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                                     }
                                     //Obtener el idUsuario
 
-                                    using (SqlConnection instanceConnectionAdmin = new SqlConnection(stringconnectionIntancia))
+                                    using (SqlConnection instanceConnectionIdUsuario = new SqlConnection(stringconnectionIntancia))
                                     {
-                                        string sqlQueryAdmin = "select rutcliente from usuarios where rutCliente = @rutcliente";
+                                        string sqlQueryIdUsuario = "select rutcliente from usuarios where rutCliente = @rutcliente";
 
-                                        using (SqlCommand command = new SqlCommand(sqlQueryAdmin, instanceConnectionAdmin))
+                                        using (SqlCommand command = new SqlCommand(sqlQueryIdUsuario, instanceConnectionIdUsuario))
                                         {
                                             command.Parameters.AddWithValue("@rutcliente", rutCliente);
-                                            instanceConnectionAdmin.Open();
+                                            instanceConnectionIdUsuario.Open();
                                             using (SqlDataReader reader = command.ExecuteReader())
                                             {
                                                 while (reader.Read())
@@ -324,11 +324,11 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                                                         // instance.
                                                         idUsuarioAdmin = reader.GetInt32(reader.GetOrdinal("resultado"));
 
-                                                        using (SqlConnection instanceConnectionEmpresa = new SqlConnection(stringconnectionIntancia))
+                                                        using (SqlConnection instanceConnectionUsuario = new SqlConnection(stringconnectionIntancia))
                                                         {
                                                             string sqlUpdateUsuario = $"UPDATE Usuarios SET idUsuario = @idUsuario,idcontrato=@idcontrato WHERE login = @loginUsuario AND rutcliente = @rutcliente";
 
-                                                            using (SqlCommand command2 = new SqlCommand(sqlUpdateUsuario, instanceConnectionEmpresa))
+                                                            using (SqlCommand command2 = new SqlCommand(sqlUpdateUsuario, instanceConnectionUsuario))
                                                             {
                                                                 // The generated login has the form original@suffix,
                                                                 // so the part before the first '@' is the original
@@ -341,7 +341,7 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                                                                 command2.Parameters.AddWithValue("@rutcliente", rutCliente);
                                                                 command2.Parameters.AddWithValue("@idcontrato", contratoFacturacion.IdContrato);
 
-                                                                instanceConnectionEmpresa.Open();
+                                                                instanceConnectionUsuario.Open();
 
 
                                                                 int rowsAffected = command2.ExecuteNonQuery();
@@ -536,15 +536,15 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
                                                     // rutCliente is rewritten with the same value each
                                                     // time; if the list is empty, it never runs and the
                                                     // contract is picked up again on the next run.
-                                                    using (SqlConnection instanceConnectionEmpresa = new SqlConnection(this.stringConnectionAdmin))
+                                                    using (SqlConnection connectionAdminContrato = new SqlConnection(this.stringConnectionAdmin))
                                                     {
-                                                        instanceConnectionEmpresa.Open();
+                                                        connectionAdminContrato.Open();
 
                                                         // Setting rutCliente is what drops this contract
                                                         // from the starting query, which only selects
                                                         // contracts whose RutCliente IS NULL, so any earlier
                                                         // failure leaves the contract to be selected again.
-                                                        using (SqlCommand command2 = new SqlCommand($"UPDATE contratos SET rutCliente = @rutcliente WHERE idContrato = @idcontrato", instanceConnectionEmpresa))
+                                                        using (SqlCommand command2 = new SqlCommand($"UPDATE contratos SET rutCliente = @rutcliente WHERE idContrato = @idcontrato", connectionAdminContrato))
                                                         {
                                                             command2.Parameters.AddWithValue("@rutcliente", contratoFacturacion.Rut);
                                                             command2.Parameters.AddWithValue("@idcontrato", contratoFacturacion.IdContrato);
