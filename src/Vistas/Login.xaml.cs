@@ -61,12 +61,12 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
             if (tokenData.Contains("\"bearer_token\":"))
             {
                 var values = JsonConvert.DeserializeObject<Dictionary<string, string>>(tokenData);
-                string AccessToken = values["bearer_token"];
+                string accessToken = values["bearer_token"];
                 // The stored token is the parsed bearer_token value, whatever the other keys and
                 // their order. Main sends it as the Bearer header on every upload.
-                VariablesGlobales.Token = AccessToken;
-                Main Main = new Main();
-                Main.Show();
+                VariablesGlobales.Token = accessToken;
+                Main main = new Main();
+                main.Show();
                 this.Hide();
             }
             else

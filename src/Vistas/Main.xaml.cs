@@ -184,8 +184,8 @@ namespace VigiaencriptaInstanciaWfpEndpoins.Vistas
         /// </summary>
         private void Button_Cargar_Datos_Click(object sender, RoutedEventArgs e)
         {
-            StringConnectionGenerator StringConnectionGenerator = new StringConnectionGenerator();
-            CargarDatos cargarDatos = new CargarDatos(StringConnectionGenerator);
+            StringConnectionGenerator stringConnectionGenerator = new StringConnectionGenerator();
+            CargarDatos cargarDatos = new CargarDatos(stringConnectionGenerator);
             cargarDatos.Show();
             this.Hide();
         }
